@@ -189,7 +189,7 @@ namespace MisaDex.Data
             {
                 var config = new CsvConfiguration(CultureInfo.InvariantCulture);
                 // Any format other than Csv is written tab separated.
-                config.Delimiter = _session.FileFormat == Dorlavex.Session.FileFormatType.Csv ? "," : "\t";
+                config.Delimiter = _session.FileFormat == FileFormat.CSV ? "," : "\t";
                 using (CsvWriter csv = new CsvWriter(writer, config) )
                 {
                     var headerRecord = new RandomData {
