@@ -32,7 +32,7 @@ namespace Dorlavex
             {
                 socket.OnOpen = () =>
                 {
-                    _allSockets.Add(socket);
+                    lock (_allSockets) _allSockets.Add(socket);
                     // The engine receives the interval as a bare number string before anything
                     // else, measured in the same units as the Task.Delay wait below.
                     socket.Send(interval.ToString()); // 카메라 엔진으로 Interval Time 보내주고 시작
@@ -40,7 +40,7 @@ namespace Dorlavex
                 };
                 socket.OnClose = () =>
                 {
-                    _allSockets.Remove(socket);
+                    lock (_allSockets) _allSockets.Remove(socket);
                     OnStop?.Invoke();
                 };
                 socket.OnMessage = message =>
@@ -88,7 +88,7 @@ namespace Dorlavex
 
         public void Dispose()
         {
-            _allSockets.Clear();
+            lock (_allSockets) _allSockets.Clear();
             _server?.Dispose();
             _server = null;
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -50,10 +52,21 @@ namespace MisaDex.Tests
         private string[] Report(string name) => File.ReadAllLines(Path.Combine(_folder, "Tracking Data", name));
 
         [Fact]
-        public void StartingWithoutAFrameSubscriberThrows()
+        public void StartingWithoutAFrameSubscriberOrOnATakenPortThrows()
         {
             var exception = Assert.Throws<Exception>(() => new DataAccess().StartListener(_folder));
             Assert.Equal("OnFrame event is not subscribed", exception.Message);
+
+            var other = new TcpListener(IPAddress.Loopback, 8087);
+            other.Start();
+            try
+            {
+                Assert.Throws<SocketException>(() => _dataAccess.StartListener(_folder));
+            }
+            finally
+            {
+                other.Stop();
+            }
         }
 
         [Fact]

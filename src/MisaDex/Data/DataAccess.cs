@@ -392,8 +392,10 @@ namespace MisaDex.Data
             _frameData = new List<FrameData>();
             _opticalFrameData = new List<OpticalFrameData>();
 
-            // The listener is bound to the local loopback address on port 8087.
-            listener.Start("127.0.0.1", 8087, 1000);
+            // The listener is bound to the local loopback address on port 8087. Start binds before
+            // its first wait, so a port that is taken has already faulted the task here.
+            var started = listener.Start("127.0.0.1", 8087, 1000);
+            if (started.IsFaulted) started.GetAwaiter().GetResult();
         }
 
         public void StopListener()
