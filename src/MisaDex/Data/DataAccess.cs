@@ -15,7 +15,7 @@ namespace MisaDex.Data
     public class DataAccess
     {
 
-        public static int itreator = 1;
+        public static int fileNumber = 1;
 
         private static bool isTracking = false;
 
@@ -108,7 +108,7 @@ namespace MisaDex.Data
 
         private static string _path;
 
-        private static string _customeFolderPath;
+        private static string _customFolderPath;
 
         public static class KnownFolder
         {
@@ -135,7 +135,7 @@ namespace MisaDex.Data
             string downloadPath = Path.Combine(path, "Tracking Data");
             // A non-empty custom folder replaces the Downloads folder. Either way, output goes
             // into a "Tracking Data" subfolder, which is created if absent.
-            downloadPath = String.IsNullOrEmpty(_customeFolderPath) ? downloadPath :  Path.Combine(_customeFolderPath, "Tracking Data");
+            downloadPath = String.IsNullOrEmpty(_customFolderPath) ? downloadPath :  Path.Combine(_customFolderPath, "Tracking Data");
             if (!Directory.Exists(downloadPath))
             {
                 Directory.CreateDirectory(downloadPath);
@@ -145,10 +145,10 @@ namespace MisaDex.Data
             // rises with each stop of recording and returns to 1 on a new session. For example,
             // "Take(1).csv" is followed by "Take(2).csv". Path.GetFileName drops any directory
             // part of the session name.
-            string fileName = Path.GetFileName(_session.SessionName + string.Format("({0})",itreator) + "." + _session.FileFormat.ToString().ToLower());
+            string fileName = Path.GetFileName(_session.SessionName + string.Format("({0})",fileNumber) + "." + _session.FileFormat.ToString().ToLower());
             _path = Path.Combine(downloadPath, fileName);
 
-            itreator++;
+            fileNumber++;
         }
 
         public DataAccess()
@@ -381,7 +381,7 @@ namespace MisaDex.Data
                 throw new Exception("OnFrame event is not subscribed");
             }
 
-            _customeFolderPath = path;
+            _customFolderPath = path;
 
             // Buffers are reset here so that a frame arriving before recording starts does not add
             // to a null list.
@@ -416,7 +416,7 @@ namespace MisaDex.Data
         void Listener_OnSession(Session obj)
         {
             // A new session restarts file numbering at (1).
-            itreator = 1;
+            fileNumber = 1;
             _session = obj;
 
             // An empty string is sent to subscribers when the session is null.
