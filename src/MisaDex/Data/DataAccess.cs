@@ -174,7 +174,6 @@ namespace MisaDex.Data
             _rotationData = new List<RotationData>();
             _maskData = new List<MaskData>();
             _scaleData = new List<ScaleData>();
-            _frameData = new List<FrameData>();
             _opticalFrameData = new List<OpticalFrameData>();
         }
 
@@ -389,7 +388,6 @@ namespace MisaDex.Data
             _rotationData = new List<RotationData>();
             _maskData = new List<MaskData>();
             _scaleData = new List<ScaleData>();
-            _frameData = new List<FrameData>();
             _opticalFrameData = new List<OpticalFrameData>();
 
             // The listener is bound to the local loopback address on port 8087. Start binds before
@@ -503,8 +501,6 @@ namespace MisaDex.Data
                 obj.YTranslation,
                 obj.OpticalPoints.ToArray()
             };
-
-            string json = JsonConvert.SerializeObject(obj);
 
             if (OnFrame != null) OnFrame(result);
         }
